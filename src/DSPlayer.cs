@@ -150,7 +150,7 @@ namespace SlimDirectSoundAudio
             // All blocks sit back to back in one looping buffer.
             desc.SizeInBytes = NotifyPosCollection.GetCombinedBufferSizeInBytes();
 
-            SoundBuffer = new PrimarySoundBuffer(DirectSound, desc);
+            SoundBuffer = new SecondarySoundBuffer(DirectSound, desc);
             SoundBuffer.SetNotificationPositions(NotifyPosCollection.NotificationPositions);
         }
 

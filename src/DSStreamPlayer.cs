@@ -38,7 +38,8 @@ namespace SlimDirectSoundAudio
 
         public void Write(byte[] data)
         {
-            outputStream.Write(data);
+            // The notification thread reads the queue while callers write to it.
+            lock (outputStream) { outputStream.Write(data); }
         }
 
         bool stopWhenStreamEmpty = false;
@@ -104,7 +105,7 @@ namespace SlimDirectSoundAudio
             }
             // Bytes not filled from the queue stay zero, which is silence for 16-bit PCM.
             data = new byte[dataLen];
-            return outputStream.Read(data, 0, dataLen);
+            lock (outputStream) { return outputStream.Read(data, 0, dataLen); }
         }
 
         protected override void OnNotificationCallback(NotificationPosition pos)

@@ -8,7 +8,7 @@ namespace SlimDirectSoundAudio
     /// <summary>
     /// Generates an Audio playback through one Direct sound device for recording and playback.
     /// </summary>
-    public class MicPlayback
+    public class MicPlayback : IDisposable
     {
         /// <summary>
         /// Each recorded block is queued straight into the player.
@@ -75,6 +75,15 @@ namespace SlimDirectSoundAudio
             {
                 player.Volume = value;
             }
+        }
+
+        /// <summary>
+        /// Stops recording and playback, and releases both devices and their notifications.
+        /// </summary>
+        public void Dispose()
+        {
+            recorder.Dispose();
+            player.Dispose();
         }
 
         /// <summary>

@@ -81,7 +81,7 @@ namespace SlimDirectSoundAudio
             catch (Exception ex)
             {
                 this.RemoveNotifications(collection.ToArray());
-                return new NotificationPosition[0];
+                throw;
             }
         }
 

@@ -102,6 +102,27 @@ namespace SlimDirectSoundAudio.Tests
         }
 
         [Fact]
+        public void StreamPlayerPlaysInOrderWhatIsWrittenWhileItPlays()
+        {
+            byte[] data = Bytes(16000);
+            string output = UseOutput();
+            ManualResetEvent stopped = new ManualResetEvent(false);
+            using (DSStreamPlayer player = new DSStreamPlayer(Format, 2, Block))
+            {
+                player.OnPlayerStopped += p => stopped.Set();
+                player.Start();
+                for (int i = 0; i < data.Length; i += 2)
+                {
+                    player.Write(new[] { data[i], data[i + 1] });
+                    Thread.SpinWait(200);
+                }
+                player.StopWhenEmpty();
+                Assert.True(stopped.WaitOne(5000));
+            }
+            Assert.Equal(data, ReadOutput(output).Where(b => b != 0));
+        }
+
+        [Fact]
         public void RecorderHandsBackTheMicrophoneBlockByBlockUntilStopped()
         {
             byte[] mic = Bytes(2400);
@@ -123,20 +144,26 @@ namespace SlimDirectSoundAudio.Tests
         }
 
         [Fact]
-        public void MicPlaybackPlaysWhatTheMicrophoneHears()
+        public void MicPlaybackPlaysWhatTheMicrophoneHearsUntilDisposed()
         {
             byte[] mic = Bytes(1600);
             UseInput(mic);
             string output = UseOutput();
             using (DedicatedThreadNotificationManager manager = new DedicatedThreadNotificationManager())
             {
-                new MicPlayback(Format, Block, manager);
+                MicPlayback playback = new MicPlayback(Format, Block, manager);
                 Stopwatch waited = Stopwatch.StartNew();
                 while (!Latin1(ReadOutput(output)).Contains(Latin1(mic)) && waited.ElapsedMilliseconds < 5000)
                 {
                     Thread.Sleep(50);
                 }
                 Assert.Contains(Latin1(mic), Latin1(ReadOutput(output)));
+
+                playback.Dispose();
+                long played = new FileInfo(output).Length;
+                Thread.Sleep(200);
+                Assert.Equal(played, new FileInfo(output).Length);
+                Assert.Equal(0, manager.Count());
             }
         }
 

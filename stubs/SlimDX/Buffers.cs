@@ -73,9 +73,9 @@ namespace SlimDX.DirectSound
         }
     }
 
-    public class PrimarySoundBuffer : SoundBuffer
+    public class SecondarySoundBuffer : SoundBuffer
     {
-        public PrimarySoundBuffer(DirectSound directSound, SoundBufferDescription description)
+        public SecondarySoundBuffer(DirectSound directSound, SoundBufferDescription description)
             : base(description)
         {
         }
