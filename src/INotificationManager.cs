@@ -17,7 +17,7 @@ namespace SlimDirectSoundAudio
     {
         void AddNotification(NotificationPosition notifyPos, NotificationCallbackDel callback);
 
-        void RemoveNotification(NotificationPosition notiftPos);
+        void RemoveNotification(NotificationPosition notifyPos);
 
         int Count();
     }
