@@ -227,7 +227,7 @@ namespace SlimDirectSoundAudio
         {
             var n = 10000d;
             value = Clamp(value, 0, 1);
-            return (int)Clamp((double)((VOLUME_MIN) + ((VOLUME_MAX - VOLUME_MIN) / Math.Log10(n)) * Math.Log10(n * value)), VOLUME_MIN, VOLUME_MAX);
+            return (int)Clamp(VOLUME_MIN + ((VOLUME_MAX - VOLUME_MIN) / Math.Log10(n)) * Math.Log10(n * value), VOLUME_MIN, VOLUME_MAX);
         }
 
         public void SetLeftRightVolume(double left, double right)
@@ -282,7 +282,7 @@ namespace SlimDirectSoundAudio
         public float CurrentPositionInPercent()
         {
             // This is a fraction of the whole looping buffer, from 0 up to just below 1.
-            return (float)CurrentPositionInBytes() / (float)(this.NotifyPosCollection.GetCombinedBufferSizeInBytes());
+            return (float)CurrentPositionInBytes() / this.NotifyPosCollection.GetCombinedBufferSizeInBytes();
         }
 
         private void NotifyCallback(NotificationPosition pos)

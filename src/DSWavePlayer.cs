@@ -62,7 +62,7 @@ namespace SlimDirectSoundAudio
         public TimeSpan GetLength()
         {
             // Example: 88200 bytes of 16-bit stereo at 44100 Hz is 22050 samples, which is 0.5 s.
-            return TimeSpan.FromSeconds((float)NotifyPosCollection.GetCombinedBufferSizeInSamples() / (float)NotifyPosCollection.WaveFormat.SamplesPerSecond);
+            return TimeSpan.FromSeconds((float)NotifyPosCollection.GetCombinedBufferSizeInSamples() / NotifyPosCollection.WaveFormat.SamplesPerSecond);
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace SlimDirectSoundAudio
                     NotificationPosition notify = new NotificationPosition();
                     // This is the last byte of block index-1. With 17640-byte blocks and a count
                     // of 2, the offsets are 17639 and 35279.
-                    notify.Offset = (int)(this.GetBufferSizeInBytes() * index) - 1;
+                    notify.Offset = this.GetBufferSizeInBytes() * index - 1;
                     notify.Event = new AutoResetEvent(false);
 
                     notificationManager.AddNotification(notify, callback);
