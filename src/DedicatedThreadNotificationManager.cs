@@ -78,8 +78,7 @@ namespace SlimDirectSoundAudio
                     throw new Exception("NotifyPosition already exists");
                 }
 
-                Container c = new Container(callback);
-                hash[notifyPos] = c;
+                hash[notifyPos] = new Container(callback);
                 UpdateLists();
             }
         }
